@@ -1,0 +1,305 @@
+namespace ElriVex
+{
+    internal class NoLogException : System.Exception
+    {
+        public NoLogException(string message = "") : base(message: message) { }
+    }
+
+    internal static class Program
+    {
+        [System.STAThread]
+        private static void Main()
+        {
+            // Start pessimistic so that any exception or early exit leaves Failed; only a
+            // dispatched method that returns normally reaches the Success assignment below.
+            System.Environment.ExitCode = (int)ExitCode.Failed;
+            // Stays empty, so the exception log is always written with an empty directory; the
+            // per-request log directory read later is never copied here.
+            var cLogDirectory = string.Empty;
+            try
+            {
+                // Expect a path to the Input File as the first parameter
+                var commandLine = System.Environment.CommandLine;
+
+                // Skip program name
+                if ('"' == commandLine[0])
+                {
+                    // A quoted program name ends at its closing quote; the 2 skips the opening
+                    // quote plus the closing one, leaving the separating space for Trim to remove.
+                    commandLine = commandLine.Substring(
+                        2 + commandLine.Substring(1).IndexOf(value: '"'));
+                }
+                else
+                {
+                    // An unquoted program name ends at the first space; with no space at all the
+                    // whole command line is kept, and Trim then yields the program name itself as
+                    // the input path.
+                    var jSpace = commandLine.IndexOf(value: ' ');
+                    if (-1 != jSpace)
+                    {
+                        commandLine = commandLine.Substring(1 + jSpace);
+                    }
+                }
+
+                // Get the Input File
+                var sInputFileName = commandLine.Trim();
+
+                // The magic file name
+                var sResultsFileName = System.IO.Path.Combine(
+                    System.IO.Path.GetDirectoryName(path: sInputFileName),
+                    "results.txt");
+
+                // The request file is read in a fixed order: the method name first, then the
+                // fields that method reads. Each handler must consume its fields in exactly the
+                // order the caller wrote them.
+                using (var stream = System.IO.File.OpenRead(path: sInputFileName))
+                {
+                    using (var reader = new Common.Deserializer(stream: stream))
+                    {
+                        var sMethod = reader.ReadString();
+                        switch (sMethod)
+                        {
+                            case "BrowseCollection": BrowseCollection(
+                                reader: reader,
+                                resultsFileName: sResultsFileName
+                                );
+                            break;
+
+                            case "GetObjectTypes": GetObjectTypes(
+                                reader: reader,
+                                resultsFileName: sResultsFileName
+                                );
+                            break;
+
+                            case "GetIndexFields": GetIndexFields(
+                                reader: reader,
+                                resultsFileName: sResultsFileName
+                                );
+                            break;
+
+                            // UploadFile writes no results file; the caller learns the outcome
+                            // only from the exit code.
+                            case "UploadFile": UploadFile(reader: reader);
+                            break;
+
+                            default:
+                                throw new System.Exception(
+                                    "Deserialization: Unexpected method: "
+                                    + sMethod
+                                    + ".");
+                        }
+
+                        // Reached only when the handler returned without throwing, so a cancelled
+                        // dialog or any failure keeps the earlier exit code.
+                        System.Environment.ExitCode = (int)ExitCode.Success;
+                    }
+                }
+            }
+            catch (NoLogException) { }
+            catch (System.Exception exception)
+            {
+                // NoLogException bypasses this block, so a cancelled browse dialog ends with
+                // Failed but writes no log entry.
+                var wLog = new Common.Log(directory: cLogDirectory);
+                wLog.Write(
+                    callerName: "Upload_Exception",
+                    value: exception.Message);
+            }
+        }
+
+        private static void BrowseCollection(
+            Common.Deserializer reader, string resultsFileName)
+        {
+            // In BrowseCollection the first field is the root folder name; the other methods read
+            // a log directory in this position.
+            var rootFolder = reader.ReadString();
+            var url = reader.ReadString();
+            var username = reader.ReadString();
+            var password = reader.ReadPassword();
+            var domain = reader.ReadString();
+            var folder = reader.ReadString();
+
+            var dialog = new DocuShare.BrowseFolderDialog(
+                rootName: rootFolder,
+                baseUrl: new System.Uri(uriString: url),
+                userName: username,
+                password: password,
+                domain: domain) { Folder = folder };
+
+            // Cancel or close ends the run through NoLogException, leaving no results file and no
+            // log entry.
+            if (System.Windows.Forms.DialogResult.OK != dialog.ShowDialog())
+                throw new NoLogException();
+
+            // OpenWrite does not truncate, so a shorter answer over an older results.txt leaves
+            // stale bytes after the new data.
+            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var writer = new Common.Serializer(stream: stream))
+            {
+                writer.Write(value: "Collection");
+                writer.Write(value: dialog.Folder);
+                writer.Write(value: dialog.FolderId);
+            }
+        }
+
+        private static void GetObjectTypes(
+            Common.Deserializer reader, string resultsFileName)
+        {
+            var logDirectory = reader.ReadString();
+            var url = reader.ReadString();
+            var username = reader.ReadString();
+            var password = reader.ReadPassword();
+            var domain = reader.ReadString();
+
+            // Open sets ConnectFailed for its duration, so a connection failure exits with code 2
+            // while later failures exit with 1.
+            Open(
+                logDirectory: logDirectory,
+                url: url,
+                userName: username,
+                password: password,
+                domain: domain,
+                loadTypes: true);
+            var types = new System.Collections.Generic.List<DocuShare.ObjectType>();
+            // Any failure while reading types is swallowed, and an empty list with count 0 is
+            // still written, so the caller cannot tell an error from a server with no types.
+            try
+            {
+                types = m_DocuShare.GetTypes();
+            }
+            catch
+            { }
+            finally
+            {
+                // Close runs before the results are written, so the connection is released even if
+                // writing fails.
+                m_DocuShare.Close();
+            }
+
+            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var writer = new Common.Serializer(stream: stream))
+            {
+                writer.Write(value: "ObjectTypes");
+                writer.Write(value: types.Count);
+                foreach (var type in types)
+                {
+                    type.Write(writer: writer);
+                }
+            }
+        }
+
+        private static void GetIndexFields(
+            Common.Deserializer reader, string resultsFileName)
+        {
+            var logDirectory = reader.ReadString();
+            var url = reader.ReadString();
+            var username = reader.ReadString();
+            var password = reader.ReadPassword();
+            var domain = reader.ReadString();
+            // The type arrives in the same layout ObjectType.Write produces, including any index
+            // fields it already carries.
+            var type = new DocuShare.ObjectType(reader: reader);
+
+
+            Open(
+                logDirectory: logDirectory,
+                url: url,
+                userName: username,
+                password: password,
+                domain: domain,
+                loadTypes: false);
+            var indexFields =
+                new System.Collections.Generic.List<DocuShare.IndexField>();
+            // As in GetObjectTypes, errors here give an empty list with count 0 instead of a
+            // failure.
+            try
+            {
+                indexFields = m_DocuShare.GetIndexFields(type: type);
+            }
+            catch
+            { }
+            finally
+            {
+                m_DocuShare.Close();
+            }
+
+            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var writer = new Common.Serializer(stream: stream))
+            {
+                writer.Write(value: "IndexFields");
+                writer.Write(value: indexFields.Count);
+                foreach (var indexField in indexFields)
+                {
+                    indexField.Write(writer: writer);
+                }
+            }
+        }
+
+        private static void UploadFile(Common.Deserializer reader)
+        {
+            var logDirectory = reader.ReadString();
+            var url = reader.ReadString();
+            var userName = reader.ReadString();
+            var password = reader.ReadPassword();
+            var domain = reader.ReadString();
+            var cFileName = reader.ReadString();
+            var type = new DocuShare.ObjectType(reader: reader);
+            var sCollectionName = reader.ReadString();
+            var sObjectTitle = reader.ReadString();
+            var sReplaceVersion = reader.ReadString();
+            var dictionary = reader.ReadDictionaryStringString();
+            var sAssetName = reader.ReadString();
+
+            Open(
+                logDirectory: logDirectory,
+                url: url,
+                userName: userName,
+                password: password,
+                domain: domain);
+
+            // Unlike the other methods, upload errors are not swallowed: they propagate to Main,
+            // are logged, and the exit code stays Failed.
+            try
+            {
+                m_DocuShare.UploadFile(
+                    sFileName: cFileName,
+                    type: type,
+                    collectionName: sCollectionName,
+                    title: sObjectTitle,
+                    replaceVersion: sReplaceVersion,
+                    indexFields: dictionary,
+                    sAssetName: sAssetName);
+            }
+            finally
+            {
+                m_DocuShare.Close();
+            }
+        }
+
+        private static void Open(string logDirectory, string url,
+            string userName, string password, string domain,
+            bool loadTypes = false)
+        {
+            // ExitCode is switched to ConnectFailed only while connecting and is reset to Failed
+            // once the connection opens.
+            System.Environment.ExitCode = (int)ExitCode.ConnectFailed;
+            m_DocuShare.Open(
+                logDirectory: logDirectory,
+                baseUrl: new System.Uri(uriString: url),
+                userName: userName,
+                password: password,
+                domain: domain,
+                loadTypes: loadTypes);
+            System.Environment.ExitCode = (int)ExitCode.Failed;
+        }
+
+        private enum ExitCode { Success = 0, Failed = 1, ConnectFailed = 2 }
+
+        /// <summary>
+        /// One shared destination for the process; each handler opens it and closes it in a finally
+        /// block.
+        /// </summary>
+        private static readonly DocuShare.IDestination m_DocuShare =
+            new DocuShare.DestDocuShare();
+    }
+}
