@@ -262,13 +262,13 @@ namespace ElriVex
             try
             {
                 m_DocuShare.UploadFile(
-                    sFileName: cFileName,
-                    type: type,
-                    collectionName: sCollectionName,
-                    title: sObjectTitle,
-                    replaceVersion: sReplaceVersion,
-                    indexFields: dictionary,
-                    sAssetName: sAssetName);
+                    sourceFileName: cFileName,
+                    objectType: type,
+                    collection: sCollectionName,
+                    collectionId: sObjectTitle,
+                    destinationFileName: sReplaceVersion,
+                    indexData: dictionary,
+                    dateFormat: sAssetName);
             }
             finally
             {
@@ -285,7 +285,7 @@ namespace ElriVex
             System.Environment.ExitCode = (int)ExitCode.ConnectFailed;
             m_DocuShare.Open(
                 logDirectory: logDirectory,
-                baseUrl: new System.Uri(uriString: url),
+                uri: new System.Uri(uriString: url),
                 userName: userName,
                 password: password,
                 domain: domain,
