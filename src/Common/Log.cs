@@ -22,7 +22,7 @@ namespace ElriVex.Common
         /// </summary>
         public void Write(string callerName, System.Collections.Generic.List<string> value)
         {
-            var lines = new System.Collections.Generic.List<string> { System.DateTime.Now.ToString(format: "s") + " " + callerName };
+            var lines = new System.Collections.Generic.List<string> { callerName };
             value.ForEach(action: line => lines.Add(item: "\t" + line));
             System.IO.File.AppendAllLines(path: m_FileName, contents: lines);
         }
