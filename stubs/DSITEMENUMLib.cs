@@ -89,6 +89,7 @@ namespace Interop.DSITEMENUMLib
     string ItemPath => m_Path ?? ParentPath.TrimEnd('/') + "/" + Title;
     string ParentPath => ParentHandle.Substring(Store.CollectionPrefix.Length);
     string LocalPath => Store.LocalPath(m_Store, ItemPath);
+    bool ParentExists => null != ParentHandle && Directory.Exists(Store.LocalPath(m_Store, ParentPath));
 
     // ---------------------------------------------------------------------
     public void set_CustomProp(string name, int type, ref object value)
@@ -140,7 +141,7 @@ namespace Interop.DSITEMENUMLib
     // ---------------------------------------------------------------------
     public int DSCreate()
     {
-      if(null == ParentHandle || !Directory.Exists(Store.LocalPath(m_Store, ParentPath)))
+      if(!ParentExists)
         return PathNotFound;
       Directory.CreateDirectory(LocalPath);
       m_Path = ItemPath;
@@ -150,7 +151,7 @@ namespace Interop.DSITEMENUMLib
     // ---------------------------------------------------------------------
     public int DSUpload()
     {
-      if(null == ParentHandle || !Directory.Exists(Store.LocalPath(m_Store, ParentPath)))
+      if(!ParentExists)
         return PathNotFound;
       if(!File.Exists(Name))
         return NotFound;
