@@ -13,9 +13,6 @@ namespace ElriVex
             // Start pessimistic so that any exception or early exit leaves Failed; only a
             // dispatched method that returns normally reaches the Success assignment below.
             System.Environment.ExitCode = (int)ExitCode.Failed;
-            // Stays empty, so the exception log is always written with an empty directory; the
-            // per-request log directory read later is never copied here.
-            var cLogDirectory = string.Empty;
             try
             {
                 // Expect a path to the Input File as the first parameter
@@ -100,7 +97,7 @@ namespace ElriVex
             {
                 // NoLogException bypasses this block, so a cancelled browse dialog ends with
                 // Failed but writes no log entry.
-                var wLog = new Common.Log(directory: cLogDirectory);
+                var wLog = new Common.Log(directory: m_LogDirectory);
                 wLog.Write(
                     callerName: "Upload_Exception",
                     value: exception.Message);
@@ -131,9 +128,7 @@ namespace ElriVex
             if (System.Windows.Forms.DialogResult.OK != dialog.ShowDialog())
                 throw new NoLogException();
 
-            // OpenWrite does not truncate, so a shorter answer over an older results.txt leaves
-            // stale bytes after the new data.
-            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var stream = System.IO.File.Create(path: resultsFileName))
             using (var writer = new Common.Serializer(stream: stream))
             {
                 writer.Write(value: "Collection");
@@ -161,14 +156,11 @@ namespace ElriVex
                 domain: domain,
                 loadTypes: true);
             var types = new System.Collections.Generic.List<DocuShare.ObjectType>();
-            // Any failure while reading types is swallowed, and an empty list with count 0 is
-            // still written, so the caller cannot tell an error from a server with no types.
+            // A failure while reading types goes to Main, which logs it and keeps Failed.
             try
             {
                 types = m_DocuShare.GetTypes();
             }
-            catch
-            { }
             finally
             {
                 // Close runs before the results are written, so the connection is released even if
@@ -176,7 +168,7 @@ namespace ElriVex
                 m_DocuShare.Close();
             }
 
-            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var stream = System.IO.File.Create(path: resultsFileName))
             using (var writer = new Common.Serializer(stream: stream))
             {
                 writer.Write(value: "ObjectTypes");
@@ -210,20 +202,17 @@ namespace ElriVex
                 loadTypes: false);
             var indexFields =
                 new System.Collections.Generic.List<DocuShare.IndexField>();
-            // As in GetObjectTypes, errors here give an empty list with count 0 instead of a
-            // failure.
+            // As in GetObjectTypes, errors here go to Main.
             try
             {
                 indexFields = m_DocuShare.GetIndexFields(type: type);
             }
-            catch
-            { }
             finally
             {
                 m_DocuShare.Close();
             }
 
-            using (var stream = System.IO.File.OpenWrite(path: resultsFileName))
+            using (var stream = System.IO.File.Create(path: resultsFileName))
             using (var writer = new Common.Serializer(stream: stream))
             {
                 writer.Write(value: "IndexFields");
@@ -283,6 +272,7 @@ namespace ElriVex
             // ExitCode is switched to ConnectFailed only while connecting and is reset to Failed
             // once the connection opens.
             System.Environment.ExitCode = (int)ExitCode.ConnectFailed;
+            m_LogDirectory = logDirectory;
             m_DocuShare.Open(
                 logDirectory: logDirectory,
                 uri: new System.Uri(uriString: url),
@@ -292,6 +282,11 @@ namespace ElriVex
                 loadTypes: loadTypes);
             System.Environment.ExitCode = (int)ExitCode.Failed;
         }
+
+        /// <summary>
+        /// The request's log directory once Open has it; until then the working directory.
+        /// </summary>
+        private static string m_LogDirectory = string.Empty;
 
         private enum ExitCode { Success = 0, Failed = 1, ConnectFailed = 2 }
 

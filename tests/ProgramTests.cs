@@ -78,10 +78,10 @@ public class ProgramTests : IDisposable
       var type = new ObjectType(reader);
       Assert.Equal("PatientRecord", type.Id);
       Assert.Equal("Patient Record", type.Name);
-      Assert.Equal(new[] { "summary", "last_name", "notes", "homepage", "email", "insured", "age", "weight", "department", "birth_date" },
+      Assert.Equal(new[] { "summary", "last_name", "notes", "homepage", "email", "insured", "age", "visits", "weight", "department", "birth_date" },
         type.IndexFields.Select(field => field.Id));
       Assert.False(type.IndexFields[0].Custom);
-      var menu = type.IndexFields[8];
+      var menu = type.IndexFields[9];
       Assert.Equal(IndexField.PropertyType.Menu, menu.PropType);
       Assert.Equal(new[] { "1", "2", "5", "9" }, menu.MenuOptions);
       Assert.True(menu.MultiValued);
@@ -97,6 +97,8 @@ public class ProgramTests : IDisposable
     type.Add(new IndexField("last_name"));
     type.Add(new IndexField("department", new[] { "1", "2" }));
 
+    File.WriteAllText(Path.Combine(m_Directory, "results.txt"), new string('x', 1000));
+
     Assert.Equal(0, Run("GetIndexFields", Store, writer => type.Write(writer)));
 
     using(var reader = Results())
@@ -105,6 +107,7 @@ public class ProgramTests : IDisposable
       Assert.Equal(2, reader.ReadInt32());
       Assert.Equal("last_name", new IndexField(reader).Id);
       Assert.Equal(new[] { "1", "2" }, new IndexField(reader).MenuOptions);
+      Assert.Throws<EndOfStreamException>(() => reader.ReadBoolean());
     }
   }
 
@@ -150,7 +153,7 @@ public class ProgramTests : IDisposable
     Directory.CreateDirectory(Path.Combine(Table, "2026"));
     var indexData = new Dictionary<string, string> {
       { "summary", "Scan" }, { "last_name", "Doe" }, { "insured", "Yes" }, { "age", "42" },
-      { "weight", "70.5" }, { "department", "2, 9" }, { "birth_date", "05.03.2021" } };
+      { "visits", "3" }, { "weight", "70.5" }, { "department", "2, 9" }, { "birth_date", "05.03.2021" } };
     var type = PatientRecord();
 
     Assert.Equal(0, Run("UploadFile", Store, writer => WriteUpload(writer, type, "/2026/Dec/scan1.pdf", indexData)));
@@ -164,8 +167,27 @@ public class ProgramTests : IDisposable
     var properties = document.Elements("property").ToDictionary(
       property => (string)property.Attribute("name"), property => string.Join(",", property.Elements("value").Select(value => value.Value)));
     Assert.Equal(new Dictionary<string, string> {
-      { "last_name", "Doe" }, { "insured", "True" }, { "age", "42" }, { "weight", "70.5" }, { "department", "1,3" }, { "birth_date", "2021-03-05" } },
+      { "last_name", "Doe" }, { "insured", "True" }, { "age", "42" }, { "visits", "3" }, { "weight", "70.5" }, { "department", "1,3" }, { "birth_date", "2021-03-05" } },
       properties);
+  }
+
+  // ---------------------------------------------------------------------
+  [Fact]
+  public void UploadFile_PutsEachDocumentIntoItsOwnCollection()
+  {
+    Directory.CreateDirectory(Path.Combine(Store, "Furniture", "Chair"));
+    IDestination destination = new DestDocuShare();
+    destination.Open(m_Directory, new Uri(Store), "user", "password", "", true);
+    foreach(var collection in new[] { "Table", "Chair" })
+    {
+      string file = Path.Combine(m_Directory, "scan.pdf");
+      File.WriteAllText(file, collection);
+      destination.UploadFile(file, destination.GetTypes().Single(), "//Furniture/" + collection, "Collection-/Furniture/" + collection,
+        "/2026/" + collection + ".pdf", new Dictionary<string, string>(), "DD.MM.YYYY");
+    }
+    destination.Close();
+
+    Assert.Equal("Chair", File.ReadAllText(Path.Combine(Store, "Furniture", "Chair", "2026", "Chair.pdf")));
   }
 
   // ---------------------------------------------------------------------

@@ -20,8 +20,9 @@ namespace ElriVex.DocuShare
     private readonly Interop.DSServerMap.Server m_Server;
     private List<ObjectType> m_Types;
     /// <summary>
-    /// Paths of collections already resolved or created by CreatePath, kept in step with
-    /// m_ExistingDirectoriesId so that the same index in both lists refers to the same folder.
+    /// Base collection ids and paths below them (joined by "|") already resolved or created by
+    /// CreatePath, kept in step with m_ExistingDirectoriesId so that the same index in both lists
+    /// refers to the same folder.
     /// </summary>
     private List<string> m_ExistingDirectories;
     private List<string> m_ExistingDirectoriesId;
@@ -319,14 +320,15 @@ namespace ElriVex.DocuShare
                   throw new Exception("Invalid integer value for field " + field.Label + ": " + indexData[field.Id], ex);
                 }
 
-                // Both limits are always checked. A schema without minimum or maximum yields 0 for
-                // both, which rejects every nonzero value.
-                if(value < field.Minimum)
+                // A schema without minimum or maximum yields 0 for both, and then no limit is
+                // checked.
+                bool limited = 0 != field.Minimum || 0 != field.Maximum;
+                if(limited && value < field.Minimum)
                   {
                   throw new Exception(string.Format("Value is too small {0}", value));
                 }
 
-                if(field.Maximum < value)
+                if(limited && field.Maximum < value)
                 {
                   throw new Exception(string.Format("Value is too large {0}", value));
                 }
@@ -544,7 +546,7 @@ namespace ElriVex.DocuShare
       directory = directory.Replace('\\', '/');
       // Cache hit: a directory already created in this session is not looked up on the server
       // again.
-      int index = m_ExistingDirectories.IndexOf(directory);
+      int index = m_ExistingDirectories.IndexOf(collectionId + "|" + directory);
       if(0 <= index) 
       {
         return m_ExistingDirectoriesId[index];
@@ -600,7 +602,7 @@ namespace ElriVex.DocuShare
       }
 
       // Only the full directory is cached, not its intermediate levels.
-      m_ExistingDirectories.Insert(0, directory);
+      m_ExistingDirectories.Insert(0, collectionId + "|" + directory);
       m_ExistingDirectoriesId.Insert(0, folder.Handle);
 
       return folder.Handle;
