@@ -544,9 +544,10 @@ namespace ElriVex.DocuShare
     {
       // Check if the directory has already been created 
       directory = directory.Replace('\\', '/');
+      string key = collectionId + "|" + directory;
       // Cache hit: a directory already created in this session is not looked up on the server
       // again.
-      int index = m_ExistingDirectories.IndexOf(collectionId + "|" + directory);
+      int index = m_ExistingDirectories.IndexOf(key);
       if(0 <= index) 
       {
         return m_ExistingDirectoriesId[index];
@@ -602,7 +603,7 @@ namespace ElriVex.DocuShare
       }
 
       // Only the full directory is cached, not its intermediate levels.
-      m_ExistingDirectories.Insert(0, collectionId + "|" + directory);
+      m_ExistingDirectories.Insert(0, key);
       m_ExistingDirectoriesId.Insert(0, folder.Handle);
 
       return folder.Handle;
