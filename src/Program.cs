@@ -31,46 +31,46 @@ namespace ElriVex
                     // An unquoted program name ends at the first space; with no space at all the
                     // whole command line is kept, and Trim then yields the program name itself as
                     // the input path.
-                    var jSpace = commandLine.IndexOf(value: ' ');
-                    if (-1 != jSpace)
+                    var spaceIndex = commandLine.IndexOf(value: ' ');
+                    if (-1 != spaceIndex)
                     {
-                        commandLine = commandLine.Substring(1 + jSpace);
+                        commandLine = commandLine.Substring(1 + spaceIndex);
                     }
                 }
 
                 // Get the Input File
-                var sInputFileName = commandLine.Trim();
+                var inputFileName = commandLine.Trim();
 
                 // The magic file name
-                var sResultsFileName = System.IO.Path.Combine(
-                    System.IO.Path.GetDirectoryName(path: sInputFileName),
+                var resultsFileName = System.IO.Path.Combine(
+                    System.IO.Path.GetDirectoryName(path: inputFileName),
                     "results.txt");
 
                 // The request file is read in a fixed order: the method name first, then the
                 // fields that method reads. Each handler must consume its fields in exactly the
                 // order the caller wrote them.
-                using (var stream = System.IO.File.OpenRead(path: sInputFileName))
+                using (var stream = System.IO.File.OpenRead(path: inputFileName))
                 {
                     using (var reader = new Common.Deserializer(stream: stream))
                     {
-                        var sMethod = reader.ReadString();
-                        switch (sMethod)
+                        var method = reader.ReadString();
+                        switch (method)
                         {
                             case "BrowseCollection": BrowseCollection(
                                 reader: reader,
-                                resultsFileName: sResultsFileName
+                                resultsFileName: resultsFileName
                                 );
                             break;
 
                             case "GetObjectTypes": GetObjectTypes(
                                 reader: reader,
-                                resultsFileName: sResultsFileName
+                                resultsFileName: resultsFileName
                                 );
                             break;
 
                             case "GetIndexFields": GetIndexFields(
                                 reader: reader,
-                                resultsFileName: sResultsFileName
+                                resultsFileName: resultsFileName
                                 );
                             break;
 
@@ -82,7 +82,7 @@ namespace ElriVex
                             default:
                                 throw new System.Exception(
                                     "Deserialization: Unexpected method: "
-                                    + sMethod
+                                    + method
                                     + ".");
                         }
 
@@ -97,8 +97,8 @@ namespace ElriVex
             {
                 // NoLogException bypasses this block, so a cancelled browse dialog ends with
                 // Failed but writes no log entry.
-                var wLog = new Common.Log(directory: m_LogDirectory);
-                wLog.Write(
+                var log = new Common.Log(directory: m_LogDirectory);
+                log.Write(
                     callerName: "Upload_Exception",
                     value: exception.Message);
             }
@@ -231,13 +231,13 @@ namespace ElriVex
             var userName = reader.ReadString();
             var password = reader.ReadPassword();
             var domain = reader.ReadString();
-            var cFileName = reader.ReadString();
+            var sourceFileName = reader.ReadString();
             var type = new DocuShare.ObjectType(reader: reader);
-            var sCollectionName = reader.ReadString();
-            var sObjectTitle = reader.ReadString();
-            var sReplaceVersion = reader.ReadString();
-            var dictionary = reader.ReadDictionaryStringString();
-            var sAssetName = reader.ReadString();
+            var collection = reader.ReadString();
+            var collectionId = reader.ReadString();
+            var destinationFileName = reader.ReadString();
+            var indexData = reader.ReadDictionaryStringString();
+            var dateFormat = reader.ReadString();
 
             Open(
                 logDirectory: logDirectory,
@@ -251,13 +251,13 @@ namespace ElriVex
             try
             {
                 m_DocuShare.UploadFile(
-                    sourceFileName: cFileName,
+                    sourceFileName: sourceFileName,
                     objectType: type,
-                    collection: sCollectionName,
-                    collectionId: sObjectTitle,
-                    destinationFileName: sReplaceVersion,
-                    indexData: dictionary,
-                    dateFormat: sAssetName);
+                    collection: collection,
+                    collectionId: collectionId,
+                    destinationFileName: destinationFileName,
+                    indexData: indexData,
+                    dateFormat: dateFormat);
             }
             finally
             {
