@@ -155,7 +155,7 @@ namespace ElriVex
                 password: password,
                 domain: domain,
                 loadTypes: true);
-            var types = new System.Collections.Generic.List<DocuShare.ObjectType>();
+            System.Collections.Generic.List<DocuShare.ObjectType> types;
             // A failure while reading types goes to Main, which logs it and keeps Failed.
             try
             {
@@ -200,8 +200,7 @@ namespace ElriVex
                 password: password,
                 domain: domain,
                 loadTypes: false);
-            var indexFields =
-                new System.Collections.Generic.List<DocuShare.IndexField>();
+            System.Collections.Generic.List<DocuShare.IndexField> indexFields;
             // As in GetObjectTypes, errors here go to Main.
             try
             {
@@ -246,8 +245,7 @@ namespace ElriVex
                 password: password,
                 domain: domain);
 
-            // Unlike the other methods, upload errors are not swallowed: they propagate to Main,
-            // are logged, and the exit code stays Failed.
+            // Upload errors propagate to Main, are logged, and the exit code stays Failed.
             try
             {
                 m_DocuShare.UploadFile(
