@@ -480,9 +480,9 @@ namespace ElriVex.DocuShare
       SortedList<string, Folder> folders = new SortedList<string, Folder>();
       try
       {
-        IItemObj item = folder.ID;
+        IItemObj item = folder.Item;
         Result result = (Result)item.DSLoadChildren();
-        m_Log.Write("GetFolder_" + folder.ID, result.ToString() + " " + folder.Name);
+        m_Log.Write("GetFolder_" + folder.Item, result.ToString() + " " + folder.Name);
         if(Result.Success == result)
         {
           // EnumObjects is only called after a successful DSLoadChildren. A result such as NoItems
