@@ -173,7 +173,7 @@ namespace ElriVex.DocuShare
           m_Types.Add(type);
           // Types are numbered from one in the order they are added, and this is independent of
           // how many properties were kept for each type.
-          m_Log.Write("Type_" + (m_Types.Count), log);
+          m_Log.Write("Type_" + m_Types.Count, log);
         }
       }
       catch(Exception)
@@ -281,7 +281,7 @@ namespace ElriVex.DocuShare
                 if(!string.IsNullOrEmpty(value))
                 {
                   object value_ = value;
-                  document.set_CustomProp(field.Id, 1, ref value_);
+                  document.set_CustomProp(field.Id, (int)IndexField.PropertyType.String, ref value_);
                 }
 
                 break; 
@@ -293,7 +293,7 @@ namespace ElriVex.DocuShare
                 if(!string.IsNullOrEmpty(value))
                 {
                   object value_ = value;
-                  document.set_CustomProp(field.Id, 1, ref value_);
+                  document.set_CustomProp(field.Id, (int)IndexField.PropertyType.String, ref value_);
                 }
 
                 break; 
@@ -304,7 +304,7 @@ namespace ElriVex.DocuShare
                 // Case-insensitive. Only "1", "true" and "yes" count as true, and any other text
                 // is stored as false.
                 object value = string.Compare("1", indexData[field.Id], true) == 0 || string.Compare("true", indexData[field.Id], true) == 0 || string.Compare("yes", indexData[field.Id], true) == 0;
-                document.set_CustomProp(field.Id, 4, ref value);
+                document.set_CustomProp(field.Id, (int)IndexField.PropertyType.Boolean, ref value);
                 break; 
               }
 
@@ -324,7 +324,7 @@ namespace ElriVex.DocuShare
                 // checked.
                 bool limited = 0 != field.Minimum || 0 != field.Maximum;
                 if(limited && value < field.Minimum)
-                  {
+                {
                   throw new Exception(string.Format("Value is too small {0}", value));
                 }
 
@@ -334,7 +334,7 @@ namespace ElriVex.DocuShare
                 }
 
                 object value_ = value;
-                document.set_CustomProp(field.Id, 5, ref value_);
+                document.set_CustomProp(field.Id, (int)IndexField.PropertyType.Integer, ref value_);
                 break; 
               }
 
@@ -351,7 +351,7 @@ namespace ElriVex.DocuShare
                 }
       
                 object value_ = value;
-                document.set_CustomProp(field.Id, 6, ref value_);
+                document.set_CustomProp(field.Id, (int)IndexField.PropertyType.Float, ref value_);
                 break; 
               }
 
@@ -366,7 +366,7 @@ namespace ElriVex.DocuShare
 
                 // Takes the live value list of the menu property and clears it. Each chosen option
                 // is then added as its zero-based index, as text.
-                var menuPropValues = (IEnumPropValues)document.get_CustomProp(field.Id, -2147483641);
+                var menuPropValues = (IEnumPropValues)document.get_CustomProp(field.Id, int.MinValue | (int)IndexField.PropertyType.Menu);
                 menuPropValues.reset();
                 menuPropValues.Clear();
                 // Comma-separated values allow several selections. For example, "2, 9" against
@@ -450,7 +450,7 @@ namespace ElriVex.DocuShare
                 }
       
                 object value_ = value;
-                document.set_CustomProp(field.Id, 8, ref value_);
+                document.set_CustomProp(field.Id, (int)IndexField.PropertyType.Date, ref value_);
 
                 break; 
               }
