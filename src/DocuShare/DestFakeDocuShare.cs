@@ -102,9 +102,9 @@ namespace ElriVex.DocuShare
       // all earlier types.
       List<string> log = new List<string>();
       int typeCount = 0;
-      foreach(var indexData in m_Types)
+      foreach(var objectType in m_Types)
       {
-        foreach(var fieldIndexData in indexData.IndexFields)
+        foreach(var fieldIndexData in objectType.IndexFields)
         {
           log.Add(fieldIndexData.Id + "\t" + fieldIndexData.Label + "\t" + 
             fieldIndexData.Required + "\t" + fieldIndexData.PropType + "\t" +
